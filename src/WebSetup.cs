@@ -27,7 +27,7 @@ namespace BraroNix.WebSetup
 
 		const int Workers = 4;
 
-		public string FeedUrl = "https://updates.example/downloads/unity/stable/";
+		public string FeedUrl = Feed.Production;
 
 		public string InstallDir;
 
