@@ -49,7 +49,7 @@ namespace BraroNix.WebSetup
             }
             // The trailing separator keeps a sibling such as "Game2" from matching the folder
             // "Game".
-            var root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            var root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Paths are compared case-insensitively, as Windows file names are.
             return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }

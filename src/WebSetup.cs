@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Microsoft.VisualBasic;
 using Microsoft.Win32;
 
 namespace BraroNix.WebSetup
@@ -473,10 +474,10 @@ namespace BraroNix.WebSetup
 
 	static class Shortcut
 	{
+		// COM activation on Windows; under Mono it finds the stand-in class by its ProgId.
 		static object Shell()
 		{
-			var t = Type.GetTypeFromProgID("WScript.Shell");
-			return Activator.CreateInstance(t);
+			return Interaction.CreateObject("WScript.Shell");
 		}
 
 		public static void Create(string lnkPath, string target, string workDir, string icon)
@@ -495,8 +496,8 @@ namespace BraroNix.WebSetup
 			}
 			finally
 			{
-				if (link != null) Marshal.FinalReleaseComObject(link);
-				Marshal.FinalReleaseComObject(shell);
+				if (link != null && Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link);
+				if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
 			}
 		}
 
@@ -513,8 +514,8 @@ namespace BraroNix.WebSetup
 			catch { return null; }
 			finally
 			{
-				if (link != null) Marshal.FinalReleaseComObject(link);
-				Marshal.FinalReleaseComObject(shell);
+				if (link != null && Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link);
+				if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
 			}
 		}
 	}
