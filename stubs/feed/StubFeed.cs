@@ -56,7 +56,7 @@ namespace BraroNix.StubFeed
         /// <summary>Every file under the folder, in chunks of at most 4 MiB, replacing what was served.</summary>
         public void Publish(string folder, string version)
         {
-            var root = Path.GetFullPath(folder);
+            var root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
             var next = new Dictionary<string, byte[]>();
             var files = new List<object>();
             foreach (var file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
@@ -64,13 +64,14 @@ namespace BraroNix.StubFeed
                 var chunks = new List<object>();
                 long size = 0;
                 using (var whole = SHA256.Create())
+                using (var part = SHA256.Create())
                 using (var f = File.OpenRead(file))
                 {
                     var buf = new byte[MaxChunk];
                     int n;
                     while ((n = Fill(f, buf)) > 0)
                     {
-                        var sha = Hex(SHA256.Create().ComputeHash(buf, 0, n));
+                        var sha = Hex(part.ComputeHash(buf, 0, n));
                         whole.TransformBlock(buf, 0, n, null, 0);
                         chunks.Add(new object[] { sha, n });
                         size += n;
