@@ -26,10 +26,12 @@ namespace BraroNix.WebSetup
                 {
                     // Reading another process's main module can throw for elevated or 64-bit
                     // processes; the catch below then counts it as running.
-                    var p = Process.GetProcessById((int)pid);
-                    if (Inside(p.MainModule.FileName, dir))
+                    using (var p = Process.GetProcessById((int)pid))
                     {
-                        return true;
+                        if (Inside(p.MainModule.FileName, dir))
+                        {
+                            return true;
+                        }
                     }
                 }
                 catch
