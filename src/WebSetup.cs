@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
@@ -429,7 +428,7 @@ namespace BraroNix.WebSetup
 		void Register(string install, Manifest m)
 		{
 			var self = Application.ExecutablePath;
-			var uninstaller = Path.Combine(install, Installer.Uninstaller);
+			var uninstaller = Path.Combine(install, Uninstaller);
 			// The running setup becomes the uninstaller unless it already is that file.
 			if (!string.Equals(Path.GetFullPath(self), uninstaller, StringComparison.OrdinalIgnoreCase))
 				File.Copy(self, uninstaller, true);
@@ -443,13 +442,13 @@ namespace BraroNix.WebSetup
 				if (!items.Contains(top)) items.Add(top);
 			}
 
-			using (var k = Registry.CurrentUser.CreateSubKey(Installer.RegClient))
+			using (var k = Registry.CurrentUser.CreateSubKey(RegClient))
 			{
 				k.SetValue("InstallDir", install);
 				k.SetValue("Version", m.Version);
 				k.SetValue("Items", items.ToArray(), RegistryValueKind.MultiString);
 			}
-			using (var k = Registry.CurrentUser.CreateSubKey(Installer.RegUninstall))
+			using (var k = Registry.CurrentUser.CreateSubKey(RegUninstall))
 			{
 				k.SetValue("DisplayName", "BraroNix");
 				k.SetValue("DisplayVersion", m.Version);
@@ -463,7 +462,7 @@ namespace BraroNix.WebSetup
 				k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
 			}
 
-			var exe = Path.Combine(install, Installer.Launcher);
+			var exe = Path.Combine(install, Launcher);
 			var icon = Path.Combine(install, "BraroNix.exe");
 			var group = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "BraroNix");
 			Directory.CreateDirectory(group);
@@ -595,7 +594,7 @@ namespace BraroNix.WebSetup
 			var group = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "BraroNix");
 			var lnk = Path.Combine(group, "BraroNix.lnk");
 			foreach (var lnkPath in new[] { desktop, lnk })
-				if (BraroNix.WebSetup.Native.Inside(Shortcut.TargetOf(lnkPath), dir)) File.Delete(lnkPath);
+				if (Native.Inside(Shortcut.TargetOf(lnkPath), dir)) File.Delete(lnkPath);
 			if (Directory.Exists(group) && Directory.GetFileSystemEntries(group).Length == 0) Directory.Delete(group);
 
 			// The known names plus the top-level entries recorded at install time for this folder;
