@@ -523,8 +523,8 @@ namespace BraroNix.WebSetup
 	{
 		static readonly string[] Known = {
 			"BraroNix_Data", "MonoBleedingEdge", "D3D12", "BraroNix.exe",
-			"BraroNix Launcher.exe", "UnityPlayer.dll", "GameAssembly.dll", "baselib.dll",
-			"UnityCrashHandler64.exe", "Uninstall BraroNix.exe",
+			Installer.Launcher, "UnityPlayer.dll", "GameAssembly.dll", "baselib.dll",
+			"UnityCrashHandler64.exe", Installer.Uninstaller,
 		};
 
 		/// Copies itself to the temp folder and runs from there while the install folder is cleaned, so the folder can go away afterwards.
